@@ -72,7 +72,7 @@ public class BuyersAndSellersWriteRepository : IBuyersAndSellersWriteRepository
             {
                 // The exception is not rethrown, so later rows are still attempted and the caller
                 // learns of failures only through the returned count.
-                _logger.LogError(exception, "WelbeRex.Core.Infrastructure.SQL.Repositories.BuyersAndSellersWriteRepository.InsertUniqueBuyersAndSellersCountsAsync - {@ExceptionAdditionalData}", exception.Data, countData);
+                _logger.LogError(exception, "WelbeRex.Core.Infrastructure.SQL.Repositories.BuyersAndSellersWriteRepository.InsertUniqueBuyersAndSellersCountsAsync - {@ExceptionAdditionalData} - {@BuyersAndSellersCountModel}", exception.Data, countData);
             }
         }
 
