@@ -1,7 +1,7 @@
 /*
  * The library's example: creates the connection helper and the four repositories as a service
- * would, calls each job once and prints what it returns. The connection string comes from the
- * environment variable ConnectionStrings__DefaultRetryLogicConnection.
+ * would, calls each repository method once and prints what it returns. The connection string
+ * comes from the environment variable ConnectionStrings__DefaultRetryLogicConnection.
  */
 using System;
 using System.Collections.Generic;
@@ -30,29 +30,29 @@ var shard = new SqlConnectionStringBuilder(helper.GetConnectionStringByType(Conn
 var config = new CollectionConfigurations { ProductPath = "example-apes", Name = "Example Apes", SearchPriority = 5, PlatformId = 1, ShardId = 1, Platform = "ethereum", ConnectionString = shard, IsEnabled = true, CreationBlock = 14000000 };
 var day = new DateTime(2026, 12, 1);
 
-await Run("1 InsertAsync", async () => { await collections.InsertAsync(config, 30); return "done"; });
-await Run("2 UpdateAsync", async () => { await collections.UpdateAsync(new CollectionConfigurations { Id = 1, ProductPath = config.ProductPath, Name = "Example Apes Club", PlatformId = 1, ShardId = 1 }); return "done"; });
-await Run("3 UpsertAsync", async () => { await collections.UpsertAsync(new CollectionConfigurations { ProductPath = "example-punks", Name = "Example Punks", Platform = "ethereum", ConnectionString = shard }); return "done"; });
-await Run("4 UpdateDeepCrawlAsync", async () => { await collections.UpdateDeepCrawlAsync(config.ProductPath, true); return "done"; });
-await Run("5 DeleteAsync", async () => { await collections.DeleteAsync(2); return "done"; });
-await Run("6 InsertContractAddressInShardAsync", async () => { await collections.InsertContractAddressInShardAsync(shard, 1, 7, "0xbc4ca0eda7647a8ab7c2061c2e118a18a936f13d"); return "done"; });
-await Run("7 InsertProductPathInShardAsync", async () => await collections.InsertProductPathInShardAsync(shard, config.ProductPath, config.Name));
-await Run("8 InsertCollectionIntervalSummariesAsync", async () => await summaries.InsertCollectionIntervalSummariesAsync(new List<CollectionIntervalSummary> { new() { ProductId = 7, IntervalStart = day.AddHours(1), Volume = 12.5m, Sales = 3 } }));
-await Run("8 InsertCollectionDailySummariesAsync", async () => await summaries.InsertCollectionDailySummariesAsync(new List<CollectionDailySummary> { new() { ProductId = 7, Day = day, Volume = 40.25m, Sales = 11 } }));
-await Run("8 InsertCollectionMonthlySummariesAsync", async () => await summaries.InsertCollectionMonthlySummariesAsync(new List<CollectionMonthlySummary> { new() { ProductId = 7, Month = day, Volume = 900m, Sales = 210 } }));
-await Run("9 InsertUniqueBuyersAndSellersCountsAsync", async () => await buyersAndSellers.InsertUniqueBuyersAndSellersCountsAsync(new List<BuyersAndSellersCountModel> { new() { PlatformId = 1, Date = day, UniqueBuyers = 120, UniqueSellers = 80 } }, BuyersAndSellersIntervalType.Weekly));
-await Run("10 InsertSolanaWalletAsync", async () => await airdrop.InsertSolanaWalletAsync(new SolanaWallet { WalletAddress = "0x52908400098527886e0f7030069857d2e4169ee7", SolanaAddress = "7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU" }));
-await Run("11 UpdateClaimStatusAsync", async () => { await airdrop.UpdateClaimStatusAsync(new ClaimStatus { WalletAddress = "0x52908400098527886e0f7030069857d2e4169ee7", Status = "claimed" }); return "done"; });
+await Run("InsertAsync", async () => { await collections.InsertAsync(config, 30); return "done"; });
+await Run("UpdateAsync", async () => { await collections.UpdateAsync(new CollectionConfigurations { Id = 1, ProductPath = config.ProductPath, Name = "Example Apes Club", PlatformId = 1, ShardId = 1 }); return "done"; });
+await Run("UpsertAsync", async () => { await collections.UpsertAsync(new CollectionConfigurations { ProductPath = "example-punks", Name = "Example Punks", Platform = "ethereum", ConnectionString = shard }); return "done"; });
+await Run("UpdateDeepCrawlAsync", async () => { await collections.UpdateDeepCrawlAsync(config.ProductPath, true); return "done"; });
+await Run("DeleteAsync", async () => { await collections.DeleteAsync(2); return "done"; });
+await Run("InsertContractAddressInShardAsync", async () => { await collections.InsertContractAddressInShardAsync(shard, 1, 7, "0xbc4ca0eda7647a8ab7c2061c2e118a18a936f13d"); return "done"; });
+await Run("InsertProductPathInShardAsync", async () => await collections.InsertProductPathInShardAsync(shard, config.ProductPath, config.Name));
+await Run("InsertCollectionIntervalSummariesAsync", async () => await summaries.InsertCollectionIntervalSummariesAsync(new List<CollectionIntervalSummary> { new() { ProductId = 7, IntervalStart = day.AddHours(1), Volume = 12.5m, Sales = 3 } }));
+await Run("InsertCollectionDailySummariesAsync", async () => await summaries.InsertCollectionDailySummariesAsync(new List<CollectionDailySummary> { new() { ProductId = 7, Day = day, Volume = 40.25m, Sales = 11 } }));
+await Run("InsertCollectionMonthlySummariesAsync", async () => await summaries.InsertCollectionMonthlySummariesAsync(new List<CollectionMonthlySummary> { new() { ProductId = 7, Month = day, Volume = 900m, Sales = 210 } }));
+await Run("InsertUniqueBuyersAndSellersCountsAsync", async () => await buyersAndSellers.InsertUniqueBuyersAndSellersCountsAsync(new List<BuyersAndSellersCountModel> { new() { PlatformId = 1, Date = day, UniqueBuyers = 120, UniqueSellers = 80 } }, BuyersAndSellersIntervalType.Weekly));
+await Run("InsertSolanaWalletAsync", async () => await airdrop.InsertSolanaWalletAsync(new SolanaWallet { WalletAddress = "0x52908400098527886e0f7030069857d2e4169ee7", SolanaAddress = "7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU" }));
+await Run("UpdateClaimStatusAsync", async () => { await airdrop.UpdateClaimStatusAsync(new ClaimStatus { WalletAddress = "0x52908400098527886e0f7030069857d2e4169ee7", Status = "claimed" }); return "done"; });
 
-// The repositories log a failure and rethrow it; the example prints it and goes on with the next job.
-static async Task Run(string job, Func<Task<object?>> call)
+// The repositories log a failure and rethrow it; the example prints it and goes on with the next call.
+static async Task Run(string name, Func<Task<object?>> call)
 {
     try
     {
-        Console.WriteLine($"{job}: {await call()}");
+        Console.WriteLine($"{name}: {await call()}");
     }
     catch (Exception exception)
     {
-        Console.WriteLine($"{job}: failed: {exception.Message}");
+        Console.WriteLine($"{name}: failed: {exception.Message}");
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Jobs 10 and 11: Solana wallets registered for the airdrop and claim statuses.
+ * Solana wallets registered for the airdrop and claim statuses.
  */
 using System.Data.SqlClient;
 using System.Net;

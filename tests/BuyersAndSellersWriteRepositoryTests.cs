@@ -1,5 +1,5 @@
 /*
- * Job 9: platform buyer and seller counts, each period length in its own table.
+ * Platform buyer and seller counts, each period length in its own table.
  */
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 /*
- * Jobs 1 to 7: collection configurations written by path and Id, and the shard registrations.
+ * Collection configurations written by path and Id, and the shard registrations.
  */
 using System.Data.SqlClient;
 using System.Threading.Tasks;

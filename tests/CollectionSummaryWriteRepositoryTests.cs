@@ -1,5 +1,5 @@
 /*
- * Job 8: collection summaries per interval, day and month, and the items that fail.
+ * Collection summaries per interval, day and month, and the items that fail.
  */
 using System;
 using System.Collections.Generic;
